@@ -7,11 +7,11 @@ internal unsafe partial class MContentBrowserControl
 
     /**
      * Starts a query for the assets of the selected packages and collections, which the next Tick runs.  The query
-     * data already held, that of a restarted query, is kept.
+     * data of a restarted query is kept; a query already running starts again from the current selection.
      */
     protected void StartAssetQuery()
     {
-        if( CachedQueryData.get() == null )
+        if( CachedQueryData.get() == null || QueryEngineState != EContentBrowserQueryState.StartNewQuery )
         {
             CachedQueryDataType QueryData = new CachedQueryDataType();
             QueryData.SelectedSharedCollectionNames = ContentBrowserCtrl.MySourcesPanel.GetSelectedCollectionNames( ContentBrowser.EBrowserCollectionType.Shared ).AsReadOnly();

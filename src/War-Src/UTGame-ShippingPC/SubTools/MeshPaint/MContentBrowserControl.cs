@@ -203,7 +203,8 @@ internal unsafe partial class MContentBrowserControl : ContentBrowser.IContentBr
     {
         for( int BindingIndex = ContentBrowserCtrl.AssetView.CommandBindings.Count - 1; BindingIndex >= 0; BindingIndex-- )
         {
-            if( ContentBrowserCtrl.AssetView.CommandBindings[BindingIndex].Command is RoutedCommand )
+            RoutedCommand BindingCommand = ContentBrowserCtrl.AssetView.CommandBindings[BindingIndex].Command as RoutedCommand;
+            if( BindingCommand != null && BindingCommand.OwnerType == typeof( ContentBrowser.ObjectFactoryCommands ) )
             {
                 ContentBrowserCtrl.AssetView.CommandBindings.RemoveAt( BindingIndex );
             }
