@@ -11,7 +11,7 @@ internal unsafe partial class MContentBrowserControl
      */
     protected void StartAssetQuery()
     {
-        if( CachedQueryData.get() == null || QueryEngineState != EContentBrowserQueryState.StartNewQuery )
+        if( CachedQueryData.Get() == null || QueryEngineState != EContentBrowserQueryState.StartNewQuery )
         {
             CachedQueryDataType QueryData = new CachedQueryDataType();
             QueryData.SelectedSharedCollectionNames = ContentBrowserCtrl.MySourcesPanel.GetSelectedCollectionNames( ContentBrowser.EBrowserCollectionType.Shared ).AsReadOnly();
@@ -29,7 +29,7 @@ internal unsafe partial class MContentBrowserControl
                     QueryData.ExplicitlySelectedOutermostPackageNames.Add( OutermostPackageName );
                 }
             }
-            CachedQueryData.reset( QueryData );
+            CachedQueryData.Reset( QueryData );
         }
         QueryEngineState = EContentBrowserQueryState.StartNewQuery;
     }
@@ -72,7 +72,7 @@ internal unsafe partial class MContentBrowserControl
      */
     protected bool AssetQuery_GatherPackagesAndObjects()
     {
-        CachedQueryDataType QueryData = CachedQueryData.get();
+        CachedQueryDataType QueryData = CachedQueryData.Get();
         HashSet<string> CollectionAssetFullNames = new HashSet<string>();
         using( StringList CollectionAssets = new StringList( Native.New<NativeStringTable>() ) )
         {

@@ -225,7 +225,7 @@ internal unsafe partial class MContentBrowserControl : ContentBrowser.IContentBr
     public virtual List<string> GetObjectTypeFilterList()
     {
         List<string> TypeNames = new List<string>();
-        for( int TypeIndex = 0; TypeIndex < Native.GetStringArrayCount( BrowsableObjectTypeList.op_MemberSelection() ); TypeIndex++ )
+        for( int TypeIndex = 0; TypeIndex < Native.GetStringArrayCount( BrowsableObjectTypeList.Get() ); TypeIndex++ )
         {
             FString* TypeName = Native.ResolveString( *(void**)Native.GetStringArrayElement( BrowsableObjectTypeList.Get(), TypeIndex ) );
             TypeNames.Add( new string( Native.GetChars( TypeName ), 0, Native.GetLength( TypeName ) ) );
@@ -387,7 +387,7 @@ internal unsafe partial class MContentBrowserControl : ContentBrowser.IContentBr
             else
             {
                 int ClassIndex = (int)EventArgs.Parameter - 14762;
-                if( ObjectFactoryClasses.IsValid() && ClassIndex >= 0 && ClassIndex < Native.GetClassCount( ObjectFactoryClasses.op_MemberSelection() ) )
+                if( ObjectFactoryClasses.IsValid() && ClassIndex >= 0 && ClassIndex < Native.GetClassCount( ObjectFactoryClasses.Get() ) )
                 {
                     if( *(void**)Native.GetClassAt( ObjectFactoryClasses.Get(), ClassIndex ) != null )
                     {
@@ -578,8 +578,8 @@ internal unsafe partial class MContentBrowserControl : ContentBrowser.IContentBr
                 }
             }
 
-            int TotalAssetCount = Native.GetNameTableCount( (NativeNameTable*)CachedQueryAssetFullNameFNamesFromGAD.op_MemberSelection() )
-                + Native.GetObjectCount( CachedQueryObjects.op_MemberSelection() );
+            int TotalAssetCount = Native.GetNameTableCount( (NativeNameTable*)CachedQueryAssetFullNameFNamesFromGAD.Get() )
+                + Native.GetObjectCount( CachedQueryObjects.Get() );
 
             if( QueryEngineState == EContentBrowserQueryState.AddLoadedAssets )
             {
@@ -605,7 +605,7 @@ internal unsafe partial class MContentBrowserControl : ContentBrowser.IContentBr
                 }
                 else
                 {
-                    ContentBrowserCtrl.SetAssetUpdateProgress( ( Native.GetObjectCount( CachedQueryObjects.op_MemberSelection() ) + CachedQueryIteratorIndex ) * 100.0 / TotalAssetCount );
+                    ContentBrowserCtrl.SetAssetUpdateProgress( ( Native.GetObjectCount( CachedQueryObjects.Get() ) + CachedQueryIteratorIndex ) * 100.0 / TotalAssetCount );
                 }
             }
 
@@ -618,7 +618,7 @@ internal unsafe partial class MContentBrowserControl : ContentBrowser.IContentBr
      */
     public void AssetQuery_ClearQuery()
     {
-        CachedQueryData.reset( (CachedQueryDataType)null );
+        CachedQueryData.Reset( null );
 
         if( !LastQueryAssetFullNameFNamesFromGAD.IsValid() )
         {
@@ -668,9 +668,9 @@ internal unsafe partial class MContentBrowserControl : ContentBrowser.IContentBr
             LastQueryLoadedAssetFullNames.Reset( ConstructedStringTable );
         }
 
-        if( CallbackEventObjects.op_Implicit() )
+        if( CallbackEventObjects.IsValid() )
         {
-            Native.EmptyObjectList( CallbackEventObjects.op_MemberSelection(), 0 );
+            Native.EmptyObjectList( CallbackEventObjects.Get(), 0 );
         }
 
         CachedQueryIteratorIndex = 0;
@@ -687,7 +687,7 @@ internal unsafe partial class MContentBrowserControl : ContentBrowser.IContentBr
             using( ManagedReferenceHandle SavedQueryData = new ManagedReferenceHandle( CachedQueryData ) )
             {
                 AssetQuery_ClearQuery();
-                CachedQueryData.reset( SavedQueryData.release() );
+                CachedQueryData.Reset( SavedQueryData.Release() );
                 QueryEngineState = EContentBrowserQueryState.StartNewQuery;
                 StartAssetQuery();
             }
@@ -716,9 +716,9 @@ internal unsafe partial class MContentBrowserControl : ContentBrowser.IContentBr
         if( bPackageListUpdateRequested )
         {
             bPackageListUpdateRequested = false;
-            if( CallbackEventPackages.op_Implicit() && Native.GetPackageCount( CallbackEventPackages.op_MemberSelection() ) > 0 )
+            if( CallbackEventPackages.IsValid() && Native.GetPackageCount( CallbackEventPackages.Get() ) > 0 )
             {
-                Native.EmptyPackageList( CallbackEventPackages.op_MemberSelection(), 0 );
+                Native.EmptyPackageList( CallbackEventPackages.Get(), 0 );
                 bPackageListUpdateUIRequested = true;
             }
             UpdatePackagesTree();
@@ -727,7 +727,7 @@ internal unsafe partial class MContentBrowserControl : ContentBrowser.IContentBr
         if( bPackageListUpdateUIRequested )
         {
             bPackageListUpdateUIRequested = false;
-            if( CallbackEventPackages.op_Implicit() && Native.GetPackageCount( CallbackEventPackages.op_MemberSelection() ) > 0 )
+            if( CallbackEventPackages.IsValid() && Native.GetPackageCount( CallbackEventPackages.Get() ) > 0 )
             {
                 NativePackageList* Packages = CallbackEventPackages.Get();
                 for( int PackageIndex = 0; PackageIndex < Native.GetPackageCount( Packages ); PackageIndex++ )
@@ -742,9 +742,9 @@ internal unsafe partial class MContentBrowserControl : ContentBrowser.IContentBr
             }
         }
 
-        if( CallbackEventPackages.op_Implicit() && Native.GetPackageCount( CallbackEventPackages.op_MemberSelection() ) > 0 )
+        if( CallbackEventPackages.IsValid() && Native.GetPackageCount( CallbackEventPackages.Get() ) > 0 )
         {
-            Native.EmptyPackageList( CallbackEventPackages.op_MemberSelection(), 0 );
+            Native.EmptyPackageList( CallbackEventPackages.Get(), 0 );
         }
     }
 
@@ -778,11 +778,11 @@ internal unsafe partial class MContentBrowserControl : ContentBrowser.IContentBr
             bAssetViewSyncRequested = false;
             bAssetViewUpdateRequested = true;
             bAssetViewUpdateUIRequested = false;
-            if( CallbackEventSyncObjects.op_Implicit() && Native.GetObjectCount( CallbackEventSyncObjects.op_MemberSelection() ) > 0 )
+            if( CallbackEventSyncObjects.IsValid() && Native.GetObjectCount( CallbackEventSyncObjects.Get() ) > 0 )
             {
                 bool bSyncNeedsFullUpdate = SyncToObjects( CallbackEventSyncObjects.Get() );
                 bDoFullAssetViewUpdate = bDoFullAssetViewUpdate || bSyncNeedsFullUpdate;
-                Native.EmptyObjectList( CallbackEventSyncObjects.op_MemberSelection(), 0 );
+                Native.EmptyObjectList( CallbackEventSyncObjects.Get(), 0 );
             }
         }
         else if( bAssetViewUpdateRequested )
@@ -794,7 +794,7 @@ internal unsafe partial class MContentBrowserControl : ContentBrowser.IContentBr
         else if( bAssetViewUpdateUIRequested )
         {
             bAssetViewUpdateUIRequested = false;
-            if( CallbackEventObjects.op_Implicit() )
+            if( CallbackEventObjects.IsValid() )
             {
                 NativeObjectHandleIterator* ModifiedObjects = CallbackEventObjects.Get();
                 while( Native.GetObjectCount( ModifiedObjects ) > 0 )

@@ -17,21 +17,9 @@ internal unsafe class NativePointerHandle<T> : IDisposable where T : unmanaged
         return Pointer;
     }
 
-    /** @return Returns the held pointer, as the native handle's -> operator does. */
-    public T* op_MemberSelection()
-    {
-        return Pointer;
-    }
-
     public bool IsValid()
     {
         return Pointer != null;
-    }
-
-    /** @return Returns True if a pointer is held, as the native handle's bool conversion does. */
-    public bool op_Implicit()
-    {
-        return IsValid();
     }
 
     /** Frees what is held, and holds the given pointer instead. */
@@ -128,21 +116,21 @@ internal sealed class ManagedReferenceHandle : IDisposable
     /** Takes over the value of the given handle, which then holds none. */
     public ManagedReferenceHandle( ManagedReferenceHandle InOther )
     {
-        Value = InOther.release();
+        Value = InOther.Release();
     }
 
-    public MContentBrowserControl.CachedQueryDataType get()
+    public MContentBrowserControl.CachedQueryDataType Get()
     {
         return Value;
     }
 
-    public void reset( MContentBrowserControl.CachedQueryDataType InValue )
+    public void Reset( MContentBrowserControl.CachedQueryDataType InValue )
     {
         Value = InValue;
     }
 
     /** @return Returns the held value, which is no longer held. */
-    public MContentBrowserControl.CachedQueryDataType release()
+    public MContentBrowserControl.CachedQueryDataType Release()
     {
         MContentBrowserControl.CachedQueryDataType ReleasedValue = Value;
         Value = null;
@@ -151,6 +139,6 @@ internal sealed class ManagedReferenceHandle : IDisposable
 
     public void Dispose()
     {
-        reset( null );
+        Reset( null );
     }
 }
