@@ -166,7 +166,7 @@ internal unsafe partial class MContentBrowserControl
         for( int ClassIndex = 0; ClassIndex < Native.GetClassCount( ObjectFactoryClasses.Get() ); ClassIndex++ )
         {
             MenuItem NewObjectItem = new MenuItem();
-            NewObjectItem.Header = "New " + ToManagedString( Native.ResolveString( *(void**)Native.GetClassAt( ObjectFactoryClasses.Get(), ClassIndex ) ) );
+            NewObjectItem.Header = "New " + ToManagedString( Native.ResolveString( *Native.GetClassAt( ObjectFactoryClasses.Get(), ClassIndex ) ) );
             NewObjectItem.Command = ContentBrowser.ObjectFactoryCommands.NewObject;
             NewObjectItem.CommandParameter = 14762 + ClassIndex;
             NewObjectItem.CommandTarget = ContentBrowserCtrl.AssetView;

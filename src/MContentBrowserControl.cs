@@ -227,7 +227,7 @@ internal unsafe partial class MContentBrowserControl : ContentBrowser.IContentBr
         List<string> TypeNames = new List<string>();
         for( int TypeIndex = 0; TypeIndex < Native.GetStringArrayCount( BrowsableObjectTypeList.Get() ); TypeIndex++ )
         {
-            FString* TypeName = Native.ResolveString( *(void**)Native.GetStringArrayElement( BrowsableObjectTypeList.Get(), TypeIndex ) );
+            FString* TypeName = Native.ResolveString( *Native.GetStringArrayElement( BrowsableObjectTypeList.Get(), TypeIndex ) );
             TypeNames.Add( new string( Native.GetChars( TypeName ), 0, Native.GetLength( TypeName ) ) );
         }
         return TypeNames;
@@ -239,14 +239,13 @@ internal unsafe partial class MContentBrowserControl : ContentBrowser.IContentBr
     public BitmapSource CreateBitmapSourceForThumbnail( FObjectThumbnail* InThumbnail )
     {
         NativeThumbnailData* ImageData = Native.GetUncompressedImageData( InThumbnail );
-        PixelFormat Format = PixelFormats.Bgr32;
         int Stride = Native.GetImageWidth( InThumbnail ) * 4;
         BitmapSource Bitmap = null;
         if( Native.GetByteCount( ImageData ) > 0 )
         {
             int BufferSize = Native.GetByteCount( ImageData );
             IntPtr Buffer = new IntPtr( Native.GetByteAddress( ImageData, 0 ) );
-            Bitmap = BitmapSource.Create( Native.GetImageWidth( InThumbnail ), Native.GetImageHeight( InThumbnail ), 96.0, 96.0, Format, null, Buffer, BufferSize, Stride );
+            Bitmap = BitmapSource.Create( Native.GetImageWidth( InThumbnail ), Native.GetImageHeight( InThumbnail ), 96.0, 96.0, PixelFormats.Bgr32, null, Buffer, BufferSize, Stride );
         }
         return Bitmap;
     }
@@ -256,8 +255,7 @@ internal unsafe partial class MContentBrowserControl : ContentBrowser.IContentBr
      */
     public WriteableBitmap CreateWriteableBitmapForThumbnail( FObjectThumbnail* InThumbnail )
     {
-        PixelFormat Format = PixelFormats.Bgr32;
-        WriteableBitmap Bitmap = new WriteableBitmap( Native.GetImageWidth( InThumbnail ), Native.GetImageHeight( InThumbnail ), 96.0, 96.0, Format, null );
+        WriteableBitmap Bitmap = new WriteableBitmap( Native.GetImageWidth( InThumbnail ), Native.GetImageHeight( InThumbnail ), 96.0, 96.0, PixelFormats.Bgr32, null );
         CopyThumbnailToWriteableBitmap( InThumbnail, Bitmap );
         return Bitmap;
     }
@@ -389,7 +387,7 @@ internal unsafe partial class MContentBrowserControl : ContentBrowser.IContentBr
                 int ClassIndex = (int)EventArgs.Parameter - 14762;
                 if( ObjectFactoryClasses.IsValid() && ClassIndex >= 0 && ClassIndex < Native.GetClassCount( ObjectFactoryClasses.Get() ) )
                 {
-                    if( *(void**)Native.GetClassAt( ObjectFactoryClasses.Get(), ClassIndex ) != null )
+                    if( *Native.GetClassAt( ObjectFactoryClasses.Get(), ClassIndex ) != null )
                     {
                         bCanExecute = true;
                     }
