@@ -87,8 +87,8 @@ internal unsafe partial class MContentBrowserControl
             CollectionAssetFullNames.UnionWith( GetNames( (NativeNameTable*)CollectionAssets.Get() ) );
         }
 
-        CachedQueryObjects.Reset( Native.New<NativeObjectHandleIterator>() );
-        using( ObjectHandleList LoadedObjects = new ObjectHandleList( Native.New<NativeObjectHandleIterator>() ) )
+        CachedQueryObjects.Reset( Native.New<NativeObjectHandleList>() );
+        using( ObjectHandleList LoadedObjects = new ObjectHandleList( Native.New<NativeObjectHandleList>() ) )
         {
             Native.GetLoadedObjects( LoadedObjects.Get() );
             for( int ObjectIndex = 0; ObjectIndex < Native.GetObjectCount( LoadedObjects.Get() ); ObjectIndex++ )
@@ -155,7 +155,7 @@ internal unsafe partial class MContentBrowserControl
     protected bool AssetQuery_AddLoadedAssets( double StartTime, QueryUpdateMode InUpdateMode )
     {
         HashSet<string> AssetFullNamesInView = GetAssetFullNamesInView( InUpdateMode );
-        NativeObjectHandleIterator* Objects = CachedQueryObjects.Get();
+        NativeObjectHandleList* Objects = CachedQueryObjects.Get();
         while( CachedQueryIteratorIndex < Native.GetObjectCount( Objects ) )
         {
             if( Native.appSeconds() - StartTime > AssetQueryTimeSlice )

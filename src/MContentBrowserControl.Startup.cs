@@ -59,9 +59,9 @@ internal unsafe partial class MContentBrowserControl
         CachedQueryObjects = new ObjectHandleList( null );
         CachedQueryLoadedAssetFullNames = new StringList( null );
         LastQueryLoadedAssetFullNames = new StringList( null );
-        CallbackEventObjects = new ObjectHandleList( Native.New<NativeObjectHandleIterator>() );
+        CallbackEventObjects = new ObjectHandleList( Native.New<NativeObjectHandleList>() );
         CallbackEventPackages = new PackageList( Native.New<NativePackageList>() );
-        CallbackEventSyncObjects = new ObjectHandleList( Native.New<NativeObjectHandleIterator>() );
+        CallbackEventSyncObjects = new ObjectHandleList( Native.New<NativeObjectHandleList>() );
 
         ContentBrowserCtrl = new ContentBrowser.MainControl();
         foreach( RoutedCommand Command in new RoutedCommand[] { ContentBrowser.PackageCommands.FullyLoadPackage, ContentBrowser.PackageCommands.UnloadPackage, ApplicationCommands.Save, ContentBrowser.PackageCommands.CheckErrors } )
@@ -150,7 +150,7 @@ internal unsafe partial class MContentBrowserControl
      */
     protected void SyncSelectedObjectsWithGlobalSelectionSet()
     {
-        using( ObjectHandleList SelectedObjects = new ObjectHandleList( Native.New<NativeObjectHandleIterator>() ) )
+        using( ObjectHandleList SelectedObjects = new ObjectHandleList( Native.New<NativeObjectHandleList>() ) )
         {
             foreach( ContentBrowser.AssetItem Item in ContentBrowserCtrl.AssetView.SelectedAssets )
             {
@@ -169,7 +169,7 @@ internal unsafe partial class MContentBrowserControl
      *
      * @return Returns True if the package selection changed, so that the asset view needs a full update.
      */
-    protected bool SyncToObjects( NativeObjectHandleIterator* InObjects )
+    protected bool SyncToObjects( NativeObjectHandleList* InObjects )
     {
         UnrealEd.NameSet PackageNames = new UnrealEd.NameSet();
         List<string> AssetFullNames = new List<string>();

@@ -730,7 +730,7 @@ internal unsafe partial class MContentBrowserControl : ContentBrowser.IContentBr
                 NativePackageList* Packages = CallbackEventPackages.Get();
                 for( int PackageIndex = 0; PackageIndex < Native.GetPackageCount( Packages ); PackageIndex++ )
                 {
-                    UPackage* Package = *Native.GetPackageElement( Packages, PackageIndex );
+                    UPackage* Package = *Native.GetPackageAt( Packages, PackageIndex );
                     UpdatePackagesTreeUI( UPackageToPackage( Package ), Package );
                 }
             }
@@ -794,7 +794,7 @@ internal unsafe partial class MContentBrowserControl : ContentBrowser.IContentBr
             bAssetViewUpdateUIRequested = false;
             if( CallbackEventObjects.IsValid() )
             {
-                NativeObjectHandleIterator* ModifiedObjects = CallbackEventObjects.Get();
+                NativeObjectHandleList* ModifiedObjects = CallbackEventObjects.Get();
                 while( Native.GetObjectCount( ModifiedObjects ) > 0 )
                 {
                     UObject* ModifiedObject = Native.PopObject( ModifiedObjects );

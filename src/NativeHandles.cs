@@ -74,9 +74,9 @@ internal unsafe sealed class ClassToBrowsableTypeMap : NativePointerHandle<Nativ
     }
 }
 
-internal unsafe sealed class ObjectHandleList : NativePointerHandle<NativeObjectHandleIterator>
+internal unsafe sealed class ObjectHandleList : NativePointerHandle<NativeObjectHandleList>
 {
-    public ObjectHandleList( NativeObjectHandleIterator* InPointer ) : base( InPointer )
+    public ObjectHandleList( NativeObjectHandleList* InPointer ) : base( InPointer )
     {
     }
 }

@@ -48,7 +48,7 @@ public struct HWND__ { }
 
 public struct NativePackageList { public NativeArray Items; }
 public struct NativePackageNameList { public NativeArray Items; }
-public struct NativeObjectHandleIterator { public NativeArray Items; }
+public struct NativeObjectHandleList { public NativeArray Items; }
 public struct NativeObjectTypeList { public NativeArray Items; }
 public struct NativeGroupPackageList { public NativeArray Items; }
 public struct NativeFilteredPackageMap { public NativeArray Items; }
@@ -79,10 +79,10 @@ public static unsafe class Native
     private static readonly NativeBrowsableTypeList* BrowsableTypes = New<NativeBrowsableTypeList>();
     private static readonly NativeClassToBrowsableTypeMap* ClassToBrowsableTypes = New<NativeClassToBrowsableTypeMap>();
     private static readonly NativePackageList* Packages = New<NativePackageList>();
-    private static readonly NativeObjectHandleIterator* Objects = New<NativeObjectHandleIterator>();
+    private static readonly NativeObjectHandleList* Objects = New<NativeObjectHandleList>();
     private static readonly NativeFNameTable* AssetDatabase = New<NativeFNameTable>();
     private static readonly NativeArray* Collections = New<NativeArray>();
-    private static readonly NativeObjectHandleIterator* SelectedObjects = New<NativeObjectHandleIterator>();
+    private static readonly NativeObjectHandleList* SelectedObjects = New<NativeObjectHandleList>();
 
     public static void* Allocate( int Size )
     {
@@ -170,12 +170,11 @@ public static unsafe class Native
 
     public static int GetPackageCount( NativePackageList* List ) { return Count( List ); }
     public static UPackage** GetPackageAt( NativePackageList* List, int Index ) { return (UPackage**)At( List, Index ); }
-    public static UPackage** GetPackageElement( NativePackageList* List, int Index ) { return GetPackageAt( List, Index ); }
     public static void EmptyPackageList( NativePackageList* List, int Slack ) { Empty( List, Slack ); }
     public static FString* GetPackageNameAt( NativePackageNameList* List, int Index ) { return (FString*)*At( List, Index ); }
-    public static int GetObjectCount( NativeObjectHandleIterator* List ) { return Count( List ); }
-    public static UObject* GetObjectAt( NativeObjectHandleIterator* List, int Index ) { return (UObject*)*At( List, Index ); }
-    public static void EmptyObjectList( NativeObjectHandleIterator* List, int Slack ) { Empty( List, Slack ); }
+    public static int GetObjectCount( NativeObjectHandleList* List ) { return Count( List ); }
+    public static UObject* GetObjectAt( NativeObjectHandleList* List, int Index ) { return (UObject*)*At( List, Index ); }
+    public static void EmptyObjectList( NativeObjectHandleList* List, int Slack ) { Empty( List, Slack ); }
     public static int GetNameTableCount( NativeNameTable* Table ) { return Count( Table ); }
     public static FString* GetNameAt( NativeNameTable* Table, int Index ) { return (FString*)*At( Table, Index ); }
     public static int GetStringArrayCount( NativeBrowsableTypeList* List ) { return Count( List ); }
@@ -191,7 +190,7 @@ public static unsafe class Native
     }
 
     /** Removes and returns the last object of the list, or null when it is empty */
-    public static UObject* PopObject( NativeObjectHandleIterator* List )
+    public static UObject* PopObject( NativeObjectHandleList* List )
     {
         return Count( List ) == 0 ? null : (UObject*)*At( List, --List->Items.Count );
     }
@@ -370,7 +369,7 @@ public static unsafe class Native
 
     public static UPackage* FindPackage( string Name ) { return (UPackage*)FindNamed( Packages, Name ); }
     public static UObject* FindObject( string PathName ) { return (UObject*)FindNamed( Objects, PathName ); }
-    public static void GetLoadedObjects( NativeObjectHandleIterator* OutObjects ) { Append( OutObjects, Objects ); }
+    public static void GetLoadedObjects( NativeObjectHandleList* OutObjects ) { Append( OutObjects, Objects ); }
     public static UClass* GetObjectClass( UObject* Object ) { return Object->Class; }
     public static uint IsArchetype( UObject* Object ) { return Object->bArchetype; }
     public static uint IsFullyLoaded( UPackage* Package ) { return Package->bFullyLoaded; }
@@ -385,7 +384,7 @@ public static unsafe class Native
     }
 
     /** Puts the given objects into the editor's selection set, in place of what it held */
-    public static void SelectObjects( NativeObjectHandleIterator* InObjects )
+    public static void SelectObjects( NativeObjectHandleList* InObjects )
     {
         Empty( SelectedObjects, 0 );
         Append( SelectedObjects, InObjects );
